@@ -13,7 +13,7 @@ namespace Update
         }
         public static void Compress(List<FileInfo> fileNames, String GzipFileName, int CompressionLevel, int SleepTimer)
         {
-
+            List<FileInfo> written = new List<FileInfo>();
             using (ZipOutputStream s = new ZipOutputStream(File.Create(GzipFileName)))
             {
                 s.SetLevel(CompressionLevel);
@@ -39,6 +39,7 @@ namespace Update
                     entry.DateTime = (file.CreationTime > file.LastWriteTime) ? file.LastWriteTime : file.CreationTime;
                     s.PutNextEntry(entry);
 
+                    using (fs)
                     while (true)
                     {
                         size = fs.Read(buffer, 0, size);
@@ -46,15 +47,15 @@ namespace Update
                         s.Write(buffer, 0, size);
                     }
                     fs.Close();
-                    // Each original is deleted as soon as its entry is written, so from here on
-                    // its content exists only in the archive.
-                    file.Delete();
+                    written.Add(file);
 
                     // Pauses between files for the caller-given number of milliseconds.
                     Thread.Sleep(SleepTimer);
 
                 }
             }
+            // Originals are deleted only once the archive is complete, so a failed write keeps them.
+            foreach (FileInfo file in written) file.Delete();
         }
         public static void Decompress(string GzipFile, string targetPath, TextBox txtBox, Label label)
         {

@@ -51,6 +51,10 @@ namespace Update
             Assert.False(File.Exists(a.FullName));
             Assert.False(File.Exists(b.FullName));
             Assert.True(File.Exists(held.FullName));
+
+            // A disk that fills up fails the call and keeps the originals.
+            Assert.ThrowsAny<IOException>(() => FileCompression.Compress(new List<FileInfo> { held }, "/dev/full", 6, 0));
+            Assert.True(File.Exists(held.FullName));
         }
 
         [Fact]
