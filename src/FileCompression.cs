@@ -90,8 +90,7 @@ namespace Update
                             txtBox.Text = string.Format("{0}\r\n{1}", txtBox.Text, item.Name);
                             txtBox.Select(txtBox.TextLength, 0);
                             txtBox.ScrollToCaret();
-                            // Any failure writing one file is swallowed and extraction moves on to
-                            // the next entry.
+                            // A failure writing one file stops extraction and names the entry.
                             try
                             {
                                 string outPath = ResolveEntryPath(RealName, item.Name);
@@ -110,7 +109,10 @@ namespace Update
                                     fs.Close();
                                 }
                             }
-                            catch { }
+                            catch (Exception ex)
+                            {
+                                throw new IOException(string.Format("Cannot extract {0}", item.Name), ex);
+                            }
 
                         }
                         else

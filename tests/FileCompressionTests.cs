@@ -82,6 +82,12 @@ namespace Update
             Assert.Equal("正在解压:top.txt", label.Text);
             Assert.Contains("sub/file.txt", box.Text);
             Assert.Contains("top.txt", box.Text);
+
+            // A target file held by another stream fails the call.
+            using (new FileStream(Path.Combine(target, "top.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.Throws<IOException>(() => FileCompression.Decompress(zip, target, box, label));
+            }
         }
     }
 }
