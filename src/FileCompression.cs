@@ -59,9 +59,7 @@ namespace Update
         }
         public static void Decompress(string GzipFile, string targetPath, TextBox txtBox, Label label)
         {
-            string Dir = targetPath;
-            if (!Directory.Exists(Dir)) Directory.CreateDirectory(Dir);
-            string RealName = Dir;
+            if (!Directory.Exists(targetPath)) Directory.CreateDirectory(targetPath);
 
             byte[] buffer = new byte[2048];
             int size = 2048;
@@ -72,7 +70,7 @@ namespace Update
                 {
                     if (item.IsDirectory)
                     {
-                        string dirPath = ResolveEntryPath(RealName, item.Name);
+                        string dirPath = ResolveEntryPath(targetPath, item.Name);
                         if (dirPath == null) continue;
                         if (!Directory.Exists(dirPath)) Directory.CreateDirectory(dirPath);
                         continue;
@@ -93,7 +91,7 @@ namespace Update
                             // A failure writing one file stops extraction and names the entry.
                             try
                             {
-                                string outPath = ResolveEntryPath(RealName, item.Name);
+                                string outPath = ResolveEntryPath(targetPath, item.Name);
                                 if (outPath == null) continue;
                                 String dire = Path.GetDirectoryName(outPath);
                                 if (!Directory.Exists(dire)) Directory.CreateDirectory(dire);
